@@ -241,10 +241,10 @@ internal static class JalroFen
 
     static string[] ReadGuids(IntPtr set, ref SP_DEVINFO_DATA device)
     {
-        using (var persistent = DeviceKey(set, ref device))
+        using (var key = DeviceKey(set, ref device))
         {
             // Returns null when the value is absent, which WriteGuids later treats as "delete".
-            object value = persistent.GetValue(InterfaceValue, null, Microsoft.Win32.RegistryValueOptions.DoNotExpandEnvironmentNames);
+            object value = key.GetValue(InterfaceValue, null, Microsoft.Win32.RegistryValueOptions.DoNotExpandEnvironmentNames);
             // A multi-string value arrives as string[]; any other registry type throws rather than
             // being overwritten.
             if (value != null && !(value is string[])) throw new InvalidOperationException("Unexpected device interface value type.");
@@ -277,12 +277,12 @@ internal static class JalroFen
 
     static void WriteGuids(IntPtr set, ref SP_DEVINFO_DATA device, string[] guids)
     {
-        using (var persistent = DeviceKey(set, ref device))
+        using (var key = DeviceKey(set, ref device))
         {
             // A null list means the value did not exist before, so rollback removes it; false
             // stops DeleteValue from throwing when it is already gone.
-            if (guids == null) persistent.DeleteValue(InterfaceValue, false);
-            else persistent.SetValue(InterfaceValue, guids, Microsoft.Win32.RegistryValueKind.MultiString);
+            if (guids == null) key.DeleteValue(InterfaceValue, false);
+            else key.SetValue(InterfaceValue, guids, Microsoft.Win32.RegistryValueKind.MultiString);
         }
     }
 
