@@ -383,7 +383,7 @@ internal static class JalroFen
             throw LastError("Restarting the cable");
         // After the property change, the install-parameter flags tell whether the restart needs a
         // system restart or reboot to finish.
-        var install = InstallParams(set, ref device); return (install.Flags & (DI_NEEDRESTART | DI_NEEDREBOOT)) != 0;
+        return (InstallParams(set, ref device).Flags & (DI_NEEDRESTART | DI_NEEDREBOOT)) != 0;
     }
 
     static SP_DEVINSTALL_PARAMS InstallParams(IntPtr set, ref SP_DEVINFO_DATA device)
