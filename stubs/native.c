@@ -340,6 +340,5 @@ int CM_Get_Device_Interface_ListW(const uint8_t *guid, const WCHAR *deviceId, WC
     FAIL(failed_)
     char id[256]; narrow(id, deviceId, sizeof id);
     if (find(id) < 0) return 0xD;
-    if (paths(guid, id, NULL, 0) > size) return 0x1A;
-    paths(guid, id, out, size); return 0;
+    return paths(guid, id, out, size) > size ? 0x1A : 0;
 }
